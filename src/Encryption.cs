@@ -1,0 +1,169 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using System.Security.Cryptography;
+using System.IO;
+
+namespace eventlogsrv_common
+{
+
+    class Encryption
+    {
+        public static class AESEncryption
+        {
+
+            private static byte[] _key1=new byte[16];
+
+            //解密
+            public static string AESDecrypt(byte[] cipherText, string key)
+            {
+                return System.Text.Encoding.UTF8.GetString(AESDecode(cipherText, key));
+            }
+            //加密
+            public static byte[] AESEncrypt(byte[] plain, string key)
+            {
+                SymmetricAlgorithm algorithm = Rijndael.Create();
+                byte[] p_plainText = plain;
+                algorithm.Key = System.Text.Encoding.UTF8.GetBytes(key);
+                algorithm.IV = _key1;
+                algorithm.Mode = CipherMode.ECB;
+                algorithm.Padding = PaddingMode.Zeros;
+                MemoryStream msEncrypt = new MemoryStream();
+
+                CryptoStream csEncrypt = new CryptoStream(msEncrypt, algorithm.CreateEncryptor(), CryptoStreamMode.Write);
+
+                csEncrypt.Write(p_plainText, 0, p_plainText.Length);
+                csEncrypt.FlushFinalBlock();
+
+                byte[] cipherBytes = msEncrypt.ToArray();
+
+                csEncrypt.Close();
+                msEncrypt.Close();
+
+                return cipherBytes;
+            }
+
+            public static byte[] AESDecode(byte[] cipherText, string key)
+            {
+                SymmetricAlgorithm algorithm = Rijndael.Create();
+                algorithm.Key = System.Text.Encoding.UTF8.GetBytes(key);
+                algorithm.IV = _key1;
+                algorithm.Mode = CipherMode.ECB;
+                algorithm.Padding = PaddingMode.Zeros;
+
+                byte[] fromEncrypt = new byte[cipherText.Length];
+
+                //Create a MemoryStream with the input
+                MemoryStream msDecrypt = new MemoryStream(cipherText);
+
+                //Create a CryptoStream through which to read the input
+                CryptoStream csDecrypt = new CryptoStream(msDecrypt, algorithm.CreateDecryptor(), CryptoStreamMode.Read);
+                //Read in the data from the crypo stream
+                csDecrypt.Read(fromEncrypt, 0, fromEncrypt.Length);
+                csDecrypt.Close();
+                msDecrypt.Close();
+
+                return fromEncrypt;
+            }
+        }
+
+        public static class MD5Method
+        {
+            public static string Hash_MD5_32(byte[] bytValue,bool toUpper = true)
+            {
+                try
+                {
+                    MD5CryptoServiceProvider md5 = new MD5CryptoServiceProvider();
+                    byte[] retVal = md5.ComputeHash(bytValue);
+                    md5.Clear();
+
+                    string hexStr = "";
+                    string t = "";
+
+                    for (int i = 0; i < retVal.Length; i++)
+                    {
+                        long t0 = retVal[i] / 16;
+
+                        if (t0 > 9)
+                        {
+                            t = ((char)(t0 - 10 + (long)Convert.ToInt64('A'))).ToString();
+                        }
+                        else
+                        {
+                            t = ((char)(t0 + (long)Convert.ToInt64('0'))).ToString();
+                        }
+
+                        t0 = retVal[i] % 16;
+
+                        if (t0 > 9)
+                        {
+                            t = t + ((char)(t0 - 10 + (long)Convert.ToInt64('A'))).ToString();
+                        }
+                        else
+                        {
+                            t = t + ((char)(t0 + (long)Convert.ToInt64('0'))).ToString();
+                        }
+
+                        hexStr = hexStr + t;
+                    }
+                    return toUpper ? hexStr.ToUpper() : hexStr.ToLower();
+                }
+                catch
+                {
+                    throw;
+                }
+            }
+
+            public static string Hash_MD5_32(string str, bool toUpper = true)
+            {
+                return Hash_MD5_32(Encoding.UTF8.GetBytes(str),toUpper);
+            }
+
+            public static string GetFileMd5(string filename, bool toUpper = true)
+            {
+                try
+                {
+                    FileStream file = new FileStream(filename, System.IO.FileMode.Open);
+                    MD5CryptoServiceProvider md5 = new MD5CryptoServiceProvider();
+                    byte[] retVal = md5.ComputeHash(file);
+                    file.Close();
+                    md5.Clear();
+                    string hexStr = "";
+                    string t = "";
+                    for (int i = 0; i < retVal.Length; i++)
+                    {
+                        long t0 = retVal[i] / 16;
+                        if (t0 > 9)
+                        {
+                            t = ((char)(t0 - 10 + (long)Convert.ToInt64('A'))).ToString();
+                        }
+                        else
+                        {
+                            t = ((char)(t0 + (long)Convert.ToInt64('0'))).ToString();
+                        }
+
+                        t0 = retVal[i] % 16;
+
+                        if (t0 > 9)
+                        {
+                            t = t + ((char)(t0 - 10 + (long)Convert.ToInt64('A'))).ToString();
+                        }
+                        else
+                        {
+                            t = t + ((char)(t0 + (long)Convert.ToInt64('0'))).ToString();
+                        }
+                        hexStr = hexStr + t;
+                    }
+                    return toUpper ? hexStr.ToUpper() : hexStr.ToLower();
+                }
+                catch (Exception e)
+                {
+                    Log.WriteErr("Stack:{0}\nMessage:{1}", e.StackTrace, e.Message);
+                    return "";
+                }
+            }
+
+        }
+    }
+}
