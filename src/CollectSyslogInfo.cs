@@ -822,14 +822,10 @@ namespace eventlogsrv_common
                 // A max count of 0 means no limit.
                 if (Config.m_syslog_max_count == 0)
                 {
-                    // Peek returns -1 at the end of the file and 0 for a NUL character, so a line
-                    // that begins with NUL also ends the loop.
-                    while (read.Peek() > 0)
+                    while ((log_line = read.ReadLine()) != null)
                     {
-                        log_line = read.ReadLine();
                         Log.WriteLog("system log: {0}", log_line);
-                        // Lines holding "*" are skipped. In the capped branch below they still
-                        // count toward m_syslog_max_count, and here they do not.
+                        // Lines holding "*" are skipped and not counted.
                         if (log_line.Contains("*"))
                         {
                             continue;
@@ -845,9 +841,8 @@ namespace eventlogsrv_common
                 }
                 else
                 {
-                    while (read.Peek() > 0 && count < Config.m_syslog_max_count)
+                    while (count < Config.m_syslog_max_count && (log_line = read.ReadLine()) != null)
                     {
-                        log_line = read.ReadLine();
                         Log.WriteLog("system log: {0}", log_line);
                         Console.WriteLine(log_line);
                         if (!log_line.Contains("*"))
@@ -859,8 +854,8 @@ namespace eventlogsrv_common
                             {
                                 WriteEventLog(Config.m_file_name_system_log, xml_content);
                             }
+                            count++;
                         }
-                        count++;
 
                     }
                 }

@@ -1,0 +1,72 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Reflection;
+using Xunit;
+
+namespace eventlogsrv_common.Tests
+{
+    public class ProgramTests
+    {
+        private static string RunMain()
+        {
+            StringWriter console = new StringWriter();
+            TextWriter original = Console.Out;
+            Console.SetOut(console);
+            try
+            {
+                typeof(Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { new string[0] });
+            }
+            finally
+            {
+                Console.SetOut(original);
+            }
+            return console.ToString();
+        }
+
+        [Fact]
+        public void OffSwitchExitsBeforeAnySocket()
+        {
+            int start = TestFiles.ReadShared(TestFiles.TodayLog).Length;
+            Config.m_is_run_syslog = 0;
+            try
+            {
+                string output = RunMain();
+                Assert.Contains("is_run_syslog is 0, do not run enentlogsrv !!!", output);
+                string log = TestFiles.LogSince(start);
+                Assert.Contains("is_run_syslog is 0, do not run enentlogsrv !!!", log);
+                Assert.DoesNotContain("UdpInit", log);
+            }
+            finally
+            {
+                Config.m_is_run_syslog = 1;
+            }
+        }
+
+        [Fact]
+        public void SecondInstanceIsRefused()
+        {
+            // 一个名为 eventlog_win 的进程代表已在运行的实例
+            string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            string fake = Path.Combine(dir, "eventlog_win");
+            File.Copy("/bin/sleep", fake);
+            Process running = Process.Start(fake, "60");
+            try
+            {
+                int start = TestFiles.ReadShared(TestFiles.TodayLog).Length;
+                RunMain();
+                string log = TestFiles.LogSince(start);
+                Assert.Contains("UdpInit Local IP: 127.0.0.1", log);
+                Assert.Contains("ERROR] : eventlog_win.exe already start !!!", log);
+                Assert.DoesNotContain("start send system log", log);
+            }
+            finally
+            {
+                running.Kill();
+                running.WaitForExit();
+                Directory.Delete(dir, true);
+            }
+        }
+    }
+}

@@ -1,0 +1,42 @@
+using System;
+using System.IO;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace eventlogsrv_common.Tests
+{
+    // 测试用的文件位置：程序目录即测试输出目录，其上一级放 config、log、eventlog
+    static class TestFiles
+    {
+        public static string Root
+        {
+            get { return Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..")); }
+        }
+
+        public static string TodayLog
+        {
+            get { return Path.Combine(Root, "log", "eventlog_win_" + DateTime.Now.ToString("yyyyMMdd") + ".log"); }
+        }
+
+        public static string ReadShared(string path)
+        {
+            if (!File.Exists(path))
+            {
+                return "";
+            }
+            using (FileStream stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+            using (StreamReader reader = new StreamReader(stream))
+            {
+                return reader.ReadToEnd();
+            }
+        }
+
+        // 从 start 起写入今天日志的内容
+        public static string LogSince(int start)
+        {
+            string text = ReadShared(TodayLog);
+            return text.Length > start ? text.Substring(start) : "";
+        }
+    }
+}
