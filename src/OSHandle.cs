@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
 using System.Net.NetworkInformation;
 
 namespace eventlogsrv_common
@@ -46,6 +47,30 @@ namespace eventlogsrv_common
                 if (process.Id != nCurrentId)
                 {
                     return true;
+                }
+            }
+            if (GetOSVersion() == OSType.Unix)
+            {
+                // Mono 下其它进程的进程名是 mono-sgen，程序名只在命令行里
+                foreach (string strProcDir in Directory.GetDirectories("/proc"))
+                {
+                    int nId;
+                    if (!int.TryParse(Path.GetFileName(strProcDir), out nId) || nId == nCurrentId)
+                    {
+                        continue;
+                    }
+                    try
+                    {
+                        string[] args = File.ReadAllText(Path.Combine(strProcDir, "cmdline")).Split('\0');
+                        if (Path.GetFileName(args[0]).StartsWith("mono") && Array.Exists(args, arg => Path.GetFileName(arg) == name + ".exe"))
+                        {
+                            return true;
+                        }
+                    }
+                    catch (IOException)
+                    {
+                        // 进程已退出
+                    }
                 }
             }
             return false;

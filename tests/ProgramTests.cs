@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
+using System.Threading;
 using Xunit;
 
 namespace eventlogsrv_common.Tests
@@ -46,15 +47,20 @@ namespace eventlogsrv_common.Tests
         [Fact]
         public void SecondInstanceIsRefused()
         {
-            // 一个名为 eventlog_win 的进程代表已在运行的实例
-            string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            string fake = Path.Combine(dir, "eventlog_win");
-            File.Copy("/bin/sleep", fake);
-            Process running = Process.Start(fake, "60");
+            // 第一个实例在有 logmerge.sh 的目录里运行，采集前要等 30 秒
+            string dir = TestFiles.NewTempDir();
+            File.Copy("logmerge.sh", Path.Combine(dir, "logmerge.sh"));
+            Environment.SetEnvironmentVariable("LOG_DIR", dir);
+            int start = TestFiles.ReadShared(TestFiles.TodayLog).Length;
+            Process running = TestFiles.StartProgram(dir);
             try
             {
-                int start = TestFiles.ReadShared(TestFiles.TodayLog).Length;
+                while (!TestFiles.LogSince(start).Contains("log_delete_delay"))
+                {
+                    Assert.False(running.HasExited);
+                    Thread.Sleep(100);
+                }
+                start = TestFiles.ReadShared(TestFiles.TodayLog).Length;
                 RunMain();
                 string log = TestFiles.LogSince(start);
                 Assert.Contains("UdpInit Local IP: 127.0.0.1", log);

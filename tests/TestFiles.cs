@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using Xunit;
 
@@ -30,6 +31,23 @@ namespace eventlogsrv_common.Tests
             {
                 return reader.ReadToEnd();
             }
+        }
+
+        public static string NewTempDir()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            return dir;
+        }
+
+        // 像用户那样用 mono 启动程序；workDir 是当前目录
+        public static Process StartProgram(string workDir)
+        {
+            ProcessStartInfo info = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "eventlog_win.exe") + "\"");
+            info.WorkingDirectory = workDir;
+            info.UseShellExecute = false;
+            info.RedirectStandardOutput = true;
+            return Process.Start(info);
         }
 
         // 从 start 起写入今天日志的内容
