@@ -82,6 +82,18 @@ namespace eventlogsrv_common
             log_delete_delay = 30;
             ServerIp = new List<string>();
             LoadConfig();
+            // 初始化期间不能写 Log（见 Log 的静态构造），错误写入 Exception.log
+            string strErrorOutPut;
+            LoadDynamicConfig(out strErrorOutPut);
+            if (!string.IsNullOrEmpty(strErrorOutPut))
+            {
+                ExceptionWrite(strErrorOutPut);
+            }
+            m_strKeyPath = Path.Combine(m_ProgramPath, "../config/agentid.key");
+            if (!GetAgentID(out strErrorOutPut))
+            {
+                ExceptionWrite(strErrorOutPut);
+            }
         }
         
         public static void LoadConfig()
@@ -169,8 +181,27 @@ namespace eventlogsrv_common
                     {
                         m_monitorFrequence = Convert.ToInt32(xe.InnerText);
                     }
+                    else if (xe.Name == "syslog_max_count")
+                    {
+                        m_syslog_max_count = Convert.ToInt32(xe.InnerText);
+                    }
                 }
                 syslog_reader.Close();
+
+                if (File.Exists(config_center_file))
+                {
+                    XmlDocument centerDoc = new XmlDocument();
+                    XmlReader center_reader = XmlReader.Create(config_center_file, settings);
+                    centerDoc.Load(center_reader);
+                    foreach (XmlNode node in centerDoc.SelectSingleNode("config").ChildNodes)
+                    {
+                        if (node.Name == "businessid")
+                        {
+                            m_businessid = node.InnerText.Trim('\0');
+                        }
+                    }
+                    center_reader.Close();
+                }
             }
             catch (Exception ex)
             {

@@ -24,8 +24,7 @@ namespace eventlogsrv_common.Tests
 
         private static string WriteSystemLogs(string syslog, string authLog)
         {
-            string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
+            string dir = TestFiles.NewTempDir();
             File.WriteAllText(Path.Combine(dir, "syslog"), syslog);
             if (authLog != null)
             {
@@ -65,10 +64,12 @@ namespace eventlogsrv_common.Tests
         public void CapCountsOnlyRecordsWritten()
         {
             string dir = WriteSystemLogs("a * line\n\0b\nc\nd\n", null);
-            int maxCount = Config.m_syslog_max_count;
-            Config.m_syslog_max_count = 2;
+            string confPath = Path.Combine(TestFiles.Root, "config", "syslog_conf.xml");
+            string shipped = File.ReadAllText(confPath);
+            File.WriteAllText(confPath, shipped.Replace("<syslog_max_count>0</syslog_max_count>", "<syslog_max_count>2</syslog_max_count>"));
             try
             {
+                Config.LoadConfig();
                 int start = TestFiles.ReadShared(TestFiles.TodayLog).Length;
                 CollectSyslogInfo.CollectSyslogInfo_Linux(Config.m_udp_svr_ip, Config.m_nServicePort);
 
@@ -78,7 +79,8 @@ namespace eventlogsrv_common.Tests
             }
             finally
             {
-                Config.m_syslog_max_count = maxCount;
+                File.WriteAllText(confPath, shipped);
+                Config.LoadConfig();
                 Directory.Delete(dir, true);
             }
         }
