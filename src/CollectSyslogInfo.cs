@@ -45,12 +45,12 @@ namespace eventlogsrv_common
                     // Each call to the usage readers blocks for about 500 ms, so one monitor cycle
                     // takes about 3 seconds: two samples plus the 2-second sleep.
                     float cpuUsage = GetCpuUsage();
-                    if (cpuUsage > Config.m_cpuThreshold)
+                    // The flag follows each reading, so the window is whole again once the CPU
+                    // is back at or under the threshold.
+                    isOverCPU = cpuUsage > Config.m_cpuThreshold;
+                    if (isOverCPU)
                     {
                         Log.WriteLog("CPU：{0} 超出阈值", cpuUsage);
-                        // This flag is only ever set, never cleared, so once the CPU threshold is
-                        // passed every later pass keeps reading the halved window.
-                        isOverCPU = true;
                     }
 
                     float ramUsage = GetRamUsage();
@@ -442,9 +442,7 @@ namespace eventlogsrv_common
                 {
                     ramCounter.NextValue(); // 获取初始值
                     Thread.Sleep(500); // 等待一段时间以获取实际值
-                    // Divides by 1024 * 1000, not 1024 * 1024, so the result is a little higher
-                    // than true MiB; 104857600 bytes gives 102.4.
-                    float ramUsage = ramCounter.NextValue() / (1024 * 1000); // 转换为 MB
+                    float ramUsage = ramCounter.NextValue() / (1024 * 1024); // 转换为 MB
                     return ramUsage;
                 }
             }
@@ -548,7 +546,7 @@ namespace eventlogsrv_common
         public static void SendMsg()
         {
             //创建网络端点server  
-            EndPoint endpoint = new IPEndPoint(IPAddress.Parse("203.0.113.10"), 8001);
+            EndPoint endpoint = new IPEndPoint(IPAddress.Parse(Config.m_udp_svr_ip), Config.m_nServicePort);
             string s = "";
             for (char c = 'a'; c <= 'z'; c++)
             {
