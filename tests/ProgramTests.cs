@@ -55,11 +55,11 @@ namespace eventlogsrv_common.Tests
             Process running = TestFiles.StartProgram(dir);
             try
             {
-                while (!TestFiles.LogSince(start).Contains("log_delete_delay"))
+                for (int i = 0; i < 100 && !TestFiles.LogSince(start).Contains("log_delete_delay"); i++)
                 {
-                    Assert.False(running.HasExited);
                     Thread.Sleep(100);
                 }
+                Assert.False(running.HasExited);
                 start = TestFiles.ReadShared(TestFiles.TodayLog).Length;
                 RunMain();
                 string log = TestFiles.LogSince(start);

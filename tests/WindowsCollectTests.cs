@@ -135,10 +135,11 @@ namespace eventlogsrv_common.Tests
             Config.m_cpuThreshold = -1;
             int start = TestFiles.ReadShared(TestFiles.TodayLog).Length;
             CollectSyslogInfo.Start(null);
-            while (!TestFiles.LogSince(start).Contains("超出阈值"))
+            for (int i = 0; i < 100 && !TestFiles.LogSince(start).Contains("超出阈值"); i++)
             {
                 Thread.Sleep(100);
             }
+            Assert.Contains("超出阈值", TestFiles.LogSince(start));
 
             WriteEvents("System", Event(100, 4, DateTime.Now));
             CollectSyslogInfo.UdpInit("127.0.0.1", 0);
