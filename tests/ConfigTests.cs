@@ -8,7 +8,7 @@ namespace eventlogsrv_common.Tests
     {
         private static string StartAndReadAgentId(string dir)
         {
-            int start = TestFiles.ReadShared(TestFiles.TodayLog).Length;
+            int start = TestFiles.LogLength();
             using (var program = TestFiles.StartProgram(dir))
             {
                 program.StandardOutput.ReadToEnd();

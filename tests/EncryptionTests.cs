@@ -30,7 +30,7 @@ namespace eventlogsrv_common.Tests
             Assert.Equal(Encryption.MD5Method.Hash_MD5_32(content), Encryption.MD5Method.GetFileMd5(path));
             File.Delete(path);
 
-            int start = TestFiles.ReadShared(TestFiles.TodayLog).Length;
+            int start = TestFiles.LogLength();
             Assert.Equal("", Encryption.MD5Method.GetFileMd5(path));
             Assert.Contains("ERROR] : Stack:", TestFiles.LogSince(start));
             Assert.Contains(Path.GetFileName(path), TestFiles.LogSince(start));

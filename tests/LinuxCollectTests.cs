@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Reflection;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -42,8 +41,8 @@ namespace eventlogsrv_common.Tests
                 + "\0\0Dec 13 10:00:02 host kernel: after a crash\nDec 13 10:00:03 host sshd: last\n", "Dec 13 10:00:04 host sshd: auth");
             try
             {
-                int start = TestFiles.ReadShared(TestFiles.TodayLog).Length;
-                typeof(Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { new string[0] });
+                int start = TestFiles.LogLength();
+                TestFiles.RunMain();
 
                 string firstRecord;
                 Assert.Equal(new[] { "Dec 13 10:00:00 host kernel: first", "\0\0Dec 13 10:00:02 host kernel: after a crash",
@@ -70,7 +69,7 @@ namespace eventlogsrv_common.Tests
             try
             {
                 Config.LoadConfig();
-                int start = TestFiles.ReadShared(TestFiles.TodayLog).Length;
+                int start = TestFiles.LogLength();
                 CollectSyslogInfo.CollectSyslogInfo_Linux(Config.m_udp_svr_ip, Config.m_nServicePort);
 
                 string firstRecord;

@@ -9,7 +9,7 @@ namespace eventlogsrv_common.Tests
         [Fact]
         public void LinesLandInTodaysFileWithTimeAndLevel()
         {
-            int start = TestFiles.ReadShared(TestFiles.TodayLog).Length;
+            int start = TestFiles.LogLength();
             Log.WriteLog("info {0} {1}", 1, "two");
             Log.WriteErr("error {0}", "three");
             Log.ExceptionWrite("at Somewhere()", "went wrong");

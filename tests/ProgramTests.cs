@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Reflection;
 using System.Threading;
 using Xunit;
 
@@ -9,14 +8,14 @@ namespace eventlogsrv_common.Tests
 {
     public class ProgramTests
     {
-        private static string RunMain()
+        private static string RunMainCapturingConsole()
         {
             StringWriter console = new StringWriter();
             TextWriter original = Console.Out;
             Console.SetOut(console);
             try
             {
-                typeof(Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { new string[0] });
+                TestFiles.RunMain();
             }
             finally
             {
@@ -28,11 +27,11 @@ namespace eventlogsrv_common.Tests
         [Fact]
         public void OffSwitchExitsBeforeAnySocket()
         {
-            int start = TestFiles.ReadShared(TestFiles.TodayLog).Length;
+            int start = TestFiles.LogLength();
             Config.m_is_run_syslog = 0;
             try
             {
-                string output = RunMain();
+                string output = RunMainCapturingConsole();
                 Assert.Contains("is_run_syslog is 0, do not run enentlogsrv !!!", output);
                 string log = TestFiles.LogSince(start);
                 Assert.Contains("is_run_syslog is 0, do not run enentlogsrv !!!", log);
@@ -51,7 +50,7 @@ namespace eventlogsrv_common.Tests
             string dir = TestFiles.NewTempDir();
             File.Copy("logmerge.sh", Path.Combine(dir, "logmerge.sh"));
             Environment.SetEnvironmentVariable("LOG_DIR", dir);
-            int start = TestFiles.ReadShared(TestFiles.TodayLog).Length;
+            int start = TestFiles.LogLength();
             Process running = TestFiles.StartProgram(dir);
             try
             {
@@ -60,8 +59,8 @@ namespace eventlogsrv_common.Tests
                     Thread.Sleep(100);
                 }
                 Assert.False(running.HasExited);
-                start = TestFiles.ReadShared(TestFiles.TodayLog).Length;
-                RunMain();
+                start = TestFiles.LogLength();
+                RunMainCapturingConsole();
                 string log = TestFiles.LogSince(start);
                 Assert.Contains("UdpInit Local IP: 127.0.0.1", log);
                 Assert.Contains("ERROR] : eventlog_win.exe already start !!!", log);

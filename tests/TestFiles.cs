@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Reflection;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -48,6 +49,18 @@ namespace eventlogsrv_common.Tests
             info.UseShellExecute = false;
             info.RedirectStandardOutput = true;
             return Process.Start(info);
+        }
+
+        // 像程序启动那样调用 Program.Main
+        public static void RunMain()
+        {
+            typeof(Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { new string[0] });
+        }
+
+        // 今天日志现有的长度，作为 LogSince 的起点
+        public static int LogLength()
+        {
+            return ReadShared(TodayLog).Length;
         }
 
         // 从 start 起写入今天日志的内容

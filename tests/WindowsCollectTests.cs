@@ -116,7 +116,7 @@ namespace eventlogsrv_common.Tests
             WriteEvents("System", Event(1, 4, now.AddDays(-1)), Event(2, 4, now), Event(3, 5, now), Event(4, 2, now));
             WriteEvents("Security", Event(10, 4, now));
             WriteEvents("Application", Event(20, 0, now), Event(21, 4, now));
-            Run(() => typeof(Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { new string[0] }));
+            Run(TestFiles.RunMain);
 
             List<string> first = ReceivePass();
             Assert.Equal(new long[] { 2, 4, 10, 21 }, Ids(first));
@@ -133,7 +133,7 @@ namespace eventlogsrv_common.Tests
         {
             Config.m_logsCount = 4;
             Config.m_cpuThreshold = -1;
-            int start = TestFiles.ReadShared(TestFiles.TodayLog).Length;
+            int start = TestFiles.LogLength();
             CollectSyslogInfo.Start(null);
             for (int i = 0; i < 100 && !TestFiles.LogSince(start).Contains("超出阈值"); i++)
             {
