@@ -383,14 +383,20 @@ namespace eventlogsrv_common
                         {
                             string line;
                             // Every line is one UDP datagram. A line larger than the datagram
-                            // limit makes SendTo throw, and then the file is kept and sent again
-                            // from the start next cycle.
+                            // limit is logged and skipped.
                             while ((line = reader.ReadLine()) != null)
                             {
                                 // The socket must already be bound by UdpInit; until then client
                                 // is null and every attempt lands in the catch below.
-                                client.SendTo(Encoding.UTF8.GetBytes(line), endpoint);
-                                sendNum += 1;
+                                try
+                                {
+                                    client.SendTo(Encoding.UTF8.GetBytes(line), endpoint);
+                                    sendNum += 1;
+                                }
+                                catch (SocketException ex) when (ex.SocketErrorCode == SocketError.MessageSize)
+                                {
+                                    Log.WriteErr("Error sending log info: {0}", ex.Message);
+                                }
                             }
                         }
 
@@ -503,9 +509,10 @@ namespace eventlogsrv_common
         }
         public static int SendXMLToServer(string xmlinfo, string szServerIp, int nServerPort)
         {
+            TcpClient client = null;
             try
             {
-                TcpClient client = new TcpClient();
+                client = new TcpClient();
                 client.Connect(szServerIp, nServerPort);
 
                 if (!client.Connected)
@@ -522,7 +529,6 @@ namespace eventlogsrv_common
                     byte[] buf = Encoding.UTF8.GetBytes(xmlinfo);
                     stream.Write(buf, 0, buf.Length);
                 }
-                // Only the stream is closed, not the TcpClient.
                 stream.Close();
 
                 return 0;
@@ -531,6 +537,13 @@ namespace eventlogsrv_common
             {
                 Log.ExceptionWrite(exp.StackTrace, exp.Message);
                 return -1;
+            }
+            finally
+            {
+                if (client != null)
+                {
+                    client.Close();
+                }
             }
 
         }
@@ -632,7 +645,7 @@ namespace eventlogsrv_common
 
                 XmlReader reader = XmlReader.Create(m_asset_config, settings);
 
-                doc.Load(reader); //加载xml文件
+                using (reader) doc.Load(reader); //加载xml文件
 
                 XmlNode root = doc.SelectSingleNode("config");  //查找<config
                 XmlNodeList nodeGroup = root.ChildNodes;  //读取子节点
@@ -707,7 +720,7 @@ namespace eventlogsrv_common
    
                         using (var reader = new EventLogReader(query))
                         {
-                            int recordId = 0;
+                            int recordId = cur_record_id;
                             
                             EventRecord entry;
                             while ((entry = reader.ReadEvent()) != null)
@@ -722,16 +735,25 @@ namespace eventlogsrv_common
                                     collect_syslog_count++;
                                     // The creation time is put in front of the raw XML; each
                                     // record goes out as its own UDP datagram, with no retry and
-                                    // no acknowledgement.
+                                    // no acknowledgement. A record too big for one datagram is
+                                    // logged and skipped.
                                     string message = "timewritten:" + entry.TimeCreated.ToString() + " " + entry.ToXml();
-                                    client.SendTo(Encoding.UTF8.GetBytes(message), endpoint);
+                                    try
+                                    {
+                                        client.SendTo(Encoding.UTF8.GetBytes(message), endpoint);
+                                    }
+                                    catch (SocketException ex) when (ex.SocketErrorCode == SocketError.MessageSize)
+                                    {
+                                        Log.WriteErr("message: {0}  stacktrace: {1}", ex.Message, ex.StackTrace);
+                                    }
                                      
                                 }
                                 
                                 // Keeps the ID of the last record read whether or not its level
-                                // was wanted, so skipped levels are not read again. A record
-                                // without an ID stores 0, and so does a pass that reads nothing,
-                                // which sends the next pass back to the time-window filter.
+                                // was wanted, so skipped levels are not read again; a pass that
+                                // reads nothing keeps the stored ID. A record without an ID
+                                // stores 0, which sends the next pass back to the time-window
+                                // filter.
                                 recordId = (int)entry.RecordId.GetValueOrDefault();
                             }
                             // The stored ID per log type is only ever in memory, so after a
@@ -796,6 +818,7 @@ namespace eventlogsrv_common
                 {
                     Console.WriteLine("file: {0} can not find !!!", "data.txt");
                     Log.WriteErr("file: {0} can not find !!!", "data.txt");
+                    return;
                 }
 
                 //发送日志信息开始
@@ -834,6 +857,10 @@ namespace eventlogsrv_common
                         {
                             WriteEventLog(Config.m_file_name_system_log, xml_content);
                         }
+                        using (WebClient web = new WebClient())
+                        {
+                            web.UploadString(syslog_url, xml_content);
+                        }
                         count++;
                     }
                 }
@@ -851,6 +878,10 @@ namespace eventlogsrv_common
                             if (1 == Config.m_is_recode_syslog_info)
                             {
                                 WriteEventLog(Config.m_file_name_system_log, xml_content);
+                            }
+                            using (WebClient web = new WebClient())
+                            {
+                                web.UploadString(syslog_url, xml_content);
                             }
                             count++;
                         }

@@ -125,7 +125,7 @@ namespace eventlogsrv_common
                     return;
                 }
                 XmlReader syslog_reader = XmlReader.Create(syslog_conf_xml, settings);
-                configDoc.Load(syslog_reader);
+                using (syslog_reader) configDoc.Load(syslog_reader);
                 XmlNode root = configDoc.SelectSingleNode("systemlog");
                 XmlNodeList nodes = root.ChildNodes;
                 foreach (XmlNode node in nodes)
@@ -192,7 +192,7 @@ namespace eventlogsrv_common
                 {
                     XmlDocument centerDoc = new XmlDocument();
                     XmlReader center_reader = XmlReader.Create(config_center_file, settings);
-                    centerDoc.Load(center_reader);
+                    using (center_reader) centerDoc.Load(center_reader);
                     foreach (XmlNode node in centerDoc.SelectSingleNode("config").ChildNodes)
                     {
                         if (node.Name == "businessid")
@@ -321,7 +321,7 @@ namespace eventlogsrv_common
                         line.Trim();
                         if (!string.IsNullOrEmpty(line) && (!line.Contains(ipconfigCmd)) && (!line.Contains("exit")))
                         {
-                            if (line.Contains("IPv4") || line.Contains("Address"))
+                            if ((line.Contains("IPv4") || line.Contains("Address")) && !line.Contains("IPv6"))
                             {
                                 localIpAddr = line;
                                 int index = localIpAddr.IndexOf(':');

@@ -163,7 +163,7 @@ namespace eventlogsrv_common
                     int end = line.IndexOf("]");
                     if (!line.Trim().StartsWith("#"))
                     {
-                        if (start > -1 && end > start)
+                        if (start > -1 && end > start && line.Trim().StartsWith("["))
                         {
                             currentSection = line.Substring(start + 1, end - start - 1);
                             if (!Context.ContainsKey(currentSection))
@@ -243,7 +243,7 @@ namespace eventlogsrv_common
                                 value = valueBuilder.ToString();
                             }
 
-                            Context[currentSection].Add(key, value);
+                            Context[currentSection][key] = value;
                         }
                     }
                 }
@@ -573,7 +573,7 @@ namespace eventlogsrv_common
                     value = 0;
                 }
             }
-            return (T)value;
+            return value == null ? default(T) : (T)value;
         }
 
         /// <summary>
@@ -845,7 +845,7 @@ namespace eventlogsrv_common
                     if (propertyType.IsArray)
                     {
                         Array array = (Array)property.GetValue(null, null);
-                        for (int i = 0, length = array.GetLength(0); i < length; i++)
+                        for (int i = 0, length = array == null ? 0 : array.GetLength(0); i < length; i++)
                         {
                             builder.AppendLine(name + "(" + i + ")" + "=" + array.GetValue(i));
                         }

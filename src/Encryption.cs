@@ -60,10 +60,21 @@ namespace eventlogsrv_common
                 //Create a CryptoStream through which to read the input
                 CryptoStream csDecrypt = new CryptoStream(msDecrypt, algorithm.CreateDecryptor(), CryptoStreamMode.Read);
                 //Read in the data from the crypo stream
-                csDecrypt.Read(fromEncrypt, 0, fromEncrypt.Length);
+                int length = 0;
+                int read;
+                while ((read = csDecrypt.Read(fromEncrypt, length, fromEncrypt.Length - length)) > 0)
+                {
+                    length += read;
+                }
                 csDecrypt.Close();
                 msDecrypt.Close();
 
+                // Zeros 填充在解密时不会去掉：去掉末尾的 0
+                while (length > 0 && fromEncrypt[length - 1] == 0)
+                {
+                    length--;
+                }
+                Array.Resize(ref fromEncrypt, length);
                 return fromEncrypt;
             }
         }
@@ -124,7 +135,7 @@ namespace eventlogsrv_common
             {
                 try
                 {
-                    FileStream file = new FileStream(filename, System.IO.FileMode.Open);
+                    FileStream file = new FileStream(filename, System.IO.FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                     MD5CryptoServiceProvider md5 = new MD5CryptoServiceProvider();
                     byte[] retVal = md5.ComputeHash(file);
                     file.Close();

@@ -294,13 +294,14 @@ namespace eventlogsrv_common
 
         /// <summary>
         /// The file name is taken from the clock at call time, not from newTime; the two come from
-        /// the same DateTime.Now in practice.
+        /// the same DateTime.Now in practice. The name is set before the date, so a thread that
+        /// sees the new date also finds the new name.
         /// </summary>
         private static void SetLogFileInfo(DateTime newTime)
         {
-            m_nLastTime = newTime;
             string today = DateTime.Now.ToString("yyyyMMdd");
             m_strLogName = Path.Combine(m_strLogPath, m_strAppName + "_" + today + ".log");
+            m_nLastTime = newTime;
         }
 
         /// <summary>
@@ -330,27 +331,45 @@ namespace eventlogsrv_common
         }
 
         /// <summary>
-        /// Not guarded by the write lock and not caught; an IO error here propagates to whoever
-        /// logged.
+        /// Guarded by the write lock; an IO error here (the log folder gone, say) drops the entry
+        /// and does not reach whoever logged.
         /// </summary>
         public static void ExceptionWrite(string stacktrace, string errmessage)
         {
             string exceptionmessage = string.Format("{0}:{1}", stacktrace, errmessage);
-            FileStream stream = File.Open(m_exceptionFile, FileMode.Append);
-            StreamWriter writer = new StreamWriter(stream);
-            // WriteLine already ends the line, so each entry is followed by a blank line.
-            writer.WriteLine(exceptionmessage + "\n");
-            writer.Close();
-            stream.Close();
+            lock (g_WriteLock)
+            {
+                try
+                {
+                    FileStream stream = File.Open(m_exceptionFile, FileMode.Append);
+                    StreamWriter writer = new StreamWriter(stream);
+                    // WriteLine already ends the line, so each entry is followed by a blank line.
+                    writer.WriteLine(exceptionmessage + "\n");
+                    writer.Close();
+                    stream.Close();
+                }
+                catch (IOException)
+                {
+                }
+            }
         }
 
         public static void ExceptionWrite(string errmessage)
         {
-            FileStream stream = File.Open(m_exceptionFile, FileMode.Append);
-            StreamWriter writer = new StreamWriter(stream);
-            writer.WriteLine(errmessage);
-            writer.Close();
-            stream.Close();
+            lock (g_WriteLock)
+            {
+                try
+                {
+                    FileStream stream = File.Open(m_exceptionFile, FileMode.Append);
+                    StreamWriter writer = new StreamWriter(stream);
+                    writer.WriteLine(errmessage);
+                    writer.Close();
+                    stream.Close();
+                }
+                catch (IOException)
+                {
+                }
+            }
         }
 
         #endregion

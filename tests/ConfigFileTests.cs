@@ -29,12 +29,13 @@ namespace eventlogsrv_common.Tests
         [Fact]
         public void ReadsSectionsTypedValuesArraysAndSkipsComments()
         {
-            ConfigFile file = Parse("top=1\n# [Commented] out=2\n[Server]\nPort=8080 ; trailing comment\nEnabled=true\n"
+            ConfigFile file = Parse("top=1\n# [Commented] out=2\n[Server]\nPort=1\nPath=/data[1]\nPort=8080 ; trailing comment\nEnabled=true\n"
                 + "Mode=SpecialChar\nName=a!61%gent\nHost(0)=h0\nHost(1)=h1\n");
 
             Assert.Equal(1, file.GetValue<int>("", "top"));
             Assert.False(file.ContainsSection("Commented"));
             Assert.Equal(8080, file.GetValue<int>("Server", "Port"));
+            Assert.Equal("/data[1]", file.GetValue<string>("Server", "Path"));
             Assert.True(file.GetValue<bool>("Server", "Enabled"));
             Assert.Equal(ConfigFile.EncodeMode.SpecialChar, file.GetValue<ConfigFile.EncodeMode>("Server", "Mode"));
             Assert.Equal("a=gent", file.GetValue<string>("Server", "Name"));

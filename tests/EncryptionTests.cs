@@ -15,7 +15,8 @@ namespace eventlogsrv_common.Tests
 
             Assert.Equal(32, cipher.Length);
             Assert.NotEqual(Encoding.UTF8.GetBytes(text), Encryption.AESEncryption.AESDecode(cipher, "fedcba9876543210"));
-            Assert.Equal(text, Encryption.AESEncryption.AESDecrypt(cipher, "0123456789abcdef").TrimEnd('\0'));
+            Assert.Equal(Encoding.UTF8.GetBytes(text), Encryption.AESEncryption.AESDecode(cipher, "0123456789abcdef"));
+            Assert.Equal(text, Encryption.AESEncryption.AESDecrypt(cipher, "0123456789abcdef"));
         }
 
         [Fact]
@@ -28,6 +29,11 @@ namespace eventlogsrv_common.Tests
             byte[] content = Encoding.UTF8.GetBytes("file content\n");
             File.WriteAllBytes(path, content);
             Assert.Equal(Encryption.MD5Method.Hash_MD5_32(content), Encryption.MD5Method.GetFileMd5(path));
+            // 另一个进程正写着的文件也能算
+            using (new FileStream(path, FileMode.Open, FileAccess.Write, FileShare.Read))
+            {
+                Assert.Equal(Encryption.MD5Method.Hash_MD5_32(content), Encryption.MD5Method.GetFileMd5(path));
+            }
             File.Delete(path);
 
             int start = TestFiles.LogLength();

@@ -18,6 +18,19 @@ namespace eventlogsrv_common.Tests
             Assert.Matches(@"(?m)^\[\d{4}-\d\d-\d\d \d\d:\d\d:\d\d \| INFO\] : info 1 two\r?$", log);
             Assert.Matches(@"(?m)^\[\d{4}-\d\d-\d\d \d\d:\d\d:\d\d \| ERROR\] : error three\r?$", log);
             Assert.Contains("at Somewhere():went wrong", TestFiles.ReadShared(Path.Combine(TestFiles.Root, "log", "eventlog_win_Exception.log")));
+
+            // 日志目录不在时，日志写不下，但不会把异常抛给写日志的代码
+            string dir = Path.Combine(TestFiles.Root, "log");
+            Directory.Move(dir, dir + ".moved");
+            try
+            {
+                Log.WriteLog("lost {0}", 1);
+                Log.WriteErr("lost");
+            }
+            finally
+            {
+                Directory.Move(dir + ".moved", dir);
+            }
         }
 
         [Fact]

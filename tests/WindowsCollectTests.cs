@@ -159,6 +159,19 @@ namespace eventlogsrv_common.Tests
         }
 
         [Fact]
+        public void RecordTooBigForADatagramIsSkippedAndThePassGoesOn()
+        {
+            DateTime now = DateTime.Now;
+            WriteEvents("System", Event(1, 4, now).Replace("event 1", new string('x', 70000)), Event(2, 4, now));
+            CollectSyslogInfo.UdpInit("127.0.0.1", 0);
+            Run(() => CollectSyslogInfo.CollectSyslogInfo_Windows(Config.m_udp_svr_ip, Config.m_nServicePort));
+
+            Assert.Equal(new long[] { 2 }, Ids(ReceivePass()));
+            WriteEvents("System", Event(3, 4, now.AddDays(-1)));
+            Assert.Equal(new long[] { 3 }, Ids(ReceivePass()));
+        }
+
+        [Fact]
         public void SendMsgSendsTheAlphabetToTheUdpServer()
         {
             CollectSyslogInfo.UdpInit("127.0.0.1", 0);
