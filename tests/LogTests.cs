@@ -39,6 +39,8 @@ namespace eventlogsrv_common.Tests
             string old = Path.Combine(TestFiles.Root, "log", "eventlog_win_20000101.log");
             string foreign = Path.Combine(TestFiles.Root, "log", "other_20000101.log");
             string recent = Path.Combine(TestFiles.Root, "log", "eventlog_win_20000102.log");
+            // 在新检出中 Log 可能还没建过日志目录
+            Directory.CreateDirectory(Path.Combine(TestFiles.Root, "log"));
             foreach (string path in new[] { old, foreign, recent })
             {
                 File.WriteAllText(path, "x");
