@@ -643,9 +643,10 @@ namespace eventlogsrv_common
                     return -1;
                 }
 
-                XmlReader reader = XmlReader.Create(m_asset_config, settings);
-
-                using (reader) doc.Load(reader); //加载xml文件
+                using (XmlReader reader = XmlReader.Create(m_asset_config, settings))
+                {
+                    doc.Load(reader); //加载xml文件
+                }
 
                 XmlNode root = doc.SelectSingleNode("config");  //查找<config
                 XmlNodeList nodeGroup = root.ChildNodes;  //读取子节点
@@ -659,7 +660,6 @@ namespace eventlogsrv_common
                         id = Convert.ToInt32(node.InnerText);
                     }
                 }
-                reader.Close();
             }
             catch (Exception ex) //错误处理
             {

@@ -124,8 +124,10 @@ namespace eventlogsrv_common
                     Log.WriteErr("{0} is not exsit", syslog_conf_xml);
                     return;
                 }
-                XmlReader syslog_reader = XmlReader.Create(syslog_conf_xml, settings);
-                using (syslog_reader) configDoc.Load(syslog_reader);
+                using (XmlReader syslog_reader = XmlReader.Create(syslog_conf_xml, settings))
+                {
+                    configDoc.Load(syslog_reader);
+                }
                 XmlNode root = configDoc.SelectSingleNode("systemlog");
                 XmlNodeList nodes = root.ChildNodes;
                 foreach (XmlNode node in nodes)
@@ -186,13 +188,14 @@ namespace eventlogsrv_common
                         m_syslog_max_count = Convert.ToInt32(xe.InnerText);
                     }
                 }
-                syslog_reader.Close();
 
                 if (File.Exists(config_center_file))
                 {
                     XmlDocument centerDoc = new XmlDocument();
-                    XmlReader center_reader = XmlReader.Create(config_center_file, settings);
-                    using (center_reader) centerDoc.Load(center_reader);
+                    using (XmlReader center_reader = XmlReader.Create(config_center_file, settings))
+                    {
+                        centerDoc.Load(center_reader);
+                    }
                     foreach (XmlNode node in centerDoc.SelectSingleNode("config").ChildNodes)
                     {
                         if (node.Name == "businessid")
@@ -200,7 +203,6 @@ namespace eventlogsrv_common
                             m_businessid = node.InnerText.Trim('\0');
                         }
                     }
-                    center_reader.Close();
                 }
             }
             catch (Exception ex)

@@ -337,21 +337,8 @@ namespace eventlogsrv_common
         public static void ExceptionWrite(string stacktrace, string errmessage)
         {
             string exceptionmessage = string.Format("{0}:{1}", stacktrace, errmessage);
-            lock (g_WriteLock)
-            {
-                try
-                {
-                    FileStream stream = File.Open(m_exceptionFile, FileMode.Append);
-                    StreamWriter writer = new StreamWriter(stream);
-                    // WriteLine already ends the line, so each entry is followed by a blank line.
-                    writer.WriteLine(exceptionmessage + "\n");
-                    writer.Close();
-                    stream.Close();
-                }
-                catch (IOException)
-                {
-                }
-            }
+            // WriteLine already ends the line, so each entry is followed by a blank line.
+            ExceptionWrite(exceptionmessage + "\n");
         }
 
         public static void ExceptionWrite(string errmessage)
