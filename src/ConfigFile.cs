@@ -263,18 +263,17 @@ namespace eventlogsrv_common
         /// <summary>
         /// 根据类型和关键字获取值
         /// </summary>
-        /// <param name="valueType">类型</param>
+        /// <param name="type">类型</param>
         /// <param name="section">节名</param>
         /// <param name="key">关键字</param>
         /// <returns></returns>
-        public object GetValue(Type valueType, string section, string key)
+        public object GetValue(Type type, string section, string key)
         {
             object value = null;
-            bool flag = ContainsSection(section) && this[section].ContainsKey(key);
-            Type type = valueType;
+            bool hasKey = ContainsSection(section) && this[section].ContainsKey(key);
             if (type.Equals(typeof(sbyte)))
             {
-                if (flag)
+                if (hasKey)
                 {
                     value = SByte.Parse(this[section][key]);
                 }
@@ -285,7 +284,7 @@ namespace eventlogsrv_common
             }
             else if (type.Equals(typeof(short)))
             {
-                if (flag)
+                if (hasKey)
                 {
                     value = short.Parse(this[section][key]);
                 }
@@ -296,7 +295,7 @@ namespace eventlogsrv_common
             }
             else if (type.Equals(typeof(int)))
             {
-                if (flag)
+                if (hasKey)
                 {
                     value = int.Parse(this[section][key]);
                 }
@@ -307,7 +306,7 @@ namespace eventlogsrv_common
             }
             else if (type.Equals(typeof(long)))
             {
-                if (flag)
+                if (hasKey)
                 {
                     value = long.Parse(this[section][key]);
                 }
@@ -318,7 +317,7 @@ namespace eventlogsrv_common
             }
             else if (type.Equals(typeof(float)))
             {
-                if (flag)
+                if (hasKey)
                 {
                     value = float.Parse(this[section][key]);
                 }
@@ -329,7 +328,7 @@ namespace eventlogsrv_common
             }
             else if (type.Equals(typeof(double)))
             {
-                if (flag)
+                if (hasKey)
                 {
                     value = double.Parse(this[section][key]);
                 }
@@ -340,7 +339,7 @@ namespace eventlogsrv_common
             }
             else if (type.Equals(typeof(byte)))
             {
-                if (flag)
+                if (hasKey)
                 {
                     value = byte.Parse(this[section][key]);
                 }
@@ -351,7 +350,7 @@ namespace eventlogsrv_common
             }
             else if (type.Equals(typeof(ushort)))
             {
-                if (flag)
+                if (hasKey)
                 {
                     value = ushort.Parse(this[section][key]);
                 }
@@ -362,7 +361,7 @@ namespace eventlogsrv_common
             }
             else if (type.Equals(typeof(uint)))
             {
-                if (flag)
+                if (hasKey)
                 {
                     value = uint.Parse(this[section][key]);
                 }
@@ -373,7 +372,7 @@ namespace eventlogsrv_common
             }
             else if (type.Equals(typeof(ulong)))
             {
-                if (flag)
+                if (hasKey)
                 {
                     value = ulong.Parse(this[section][key]);
                 }
@@ -384,7 +383,7 @@ namespace eventlogsrv_common
             }
             else if (type.Equals(typeof(string)))
             {
-                if (flag)
+                if (hasKey)
                 {
                     value = this[section][key];
                 }
@@ -395,7 +394,7 @@ namespace eventlogsrv_common
             }
             else if (type.Equals(typeof(bool)))
             {
-                if (flag)
+                if (hasKey)
                 {
                     value = bool.Parse(this[section][key]);
                 }
@@ -406,7 +405,7 @@ namespace eventlogsrv_common
             }
             else if (type.IsEnum)
             {
-                if (flag)
+                if (hasKey)
                 {
                     value = Enum.Parse(type, this[section][key], true);
                 }
@@ -428,11 +427,11 @@ namespace eventlogsrv_common
         public T GetValue<T>(string section, string key)
         {
             object value = null;
-            bool flag = ContainsSection(section) && this[section].ContainsKey(key);
+            bool hasKey = ContainsSection(section) && this[section].ContainsKey(key);
             Type type = typeof(T);
             if (type.Equals(typeof(sbyte)))
             {
-                if (flag)
+                if (hasKey)
                 {
                     value = SByte.Parse(this[section][key]);
                 }
@@ -443,7 +442,7 @@ namespace eventlogsrv_common
             }
             else if (type.Equals(typeof(short)))
             {
-                if (flag)
+                if (hasKey)
                 {
                     value = short.Parse(this[section][key]);
                 }
@@ -454,7 +453,7 @@ namespace eventlogsrv_common
             }
             else if (type.Equals(typeof(int)))
             {
-                if (flag)
+                if (hasKey)
                 {
                     value = int.Parse(this[section][key]);
                 }
@@ -465,7 +464,7 @@ namespace eventlogsrv_common
             }
             else if (type.Equals(typeof(long)))
             {
-                if (flag)
+                if (hasKey)
                 {
                     value = long.Parse(this[section][key]);
                 }
@@ -476,7 +475,7 @@ namespace eventlogsrv_common
             }
             else if (type.Equals(typeof(float)))
             {
-                if (flag)
+                if (hasKey)
                 {
                     value = float.Parse(this[section][key]);
                 }
@@ -487,7 +486,7 @@ namespace eventlogsrv_common
             }
             else if (type.Equals(typeof(double)))
             {
-                if (flag)
+                if (hasKey)
                 {
                     value = double.Parse(this[section][key]);
                 }
@@ -498,7 +497,7 @@ namespace eventlogsrv_common
             }
             else if (type.Equals(typeof(byte)))
             {
-                if (flag)
+                if (hasKey)
                 {
                     value = byte.Parse(this[section][key]);
                 }
@@ -509,7 +508,7 @@ namespace eventlogsrv_common
             }
             else if (type.Equals(typeof(ushort)))
             {
-                if (flag)
+                if (hasKey)
                 {
                     value = ushort.Parse(this[section][key]);
                 }
@@ -520,7 +519,7 @@ namespace eventlogsrv_common
             }
             else if (type.Equals(typeof(uint)))
             {
-                if (flag)
+                if (hasKey)
                 {
                     value = uint.Parse(this[section][key]);
                 }
@@ -531,7 +530,7 @@ namespace eventlogsrv_common
             }
             else if (type.Equals(typeof(ulong)))
             {
-                if (flag)
+                if (hasKey)
                 {
                     value = ulong.Parse(this[section][key]);
                 }
@@ -542,7 +541,7 @@ namespace eventlogsrv_common
             }
             else if (type.Equals(typeof(string)))
             {
-                if (flag)
+                if (hasKey)
                 {
                     value = this[section][key];
                 }
@@ -553,7 +552,7 @@ namespace eventlogsrv_common
             }
             else if (type.Equals(typeof(bool)))
             {
-                if (flag)
+                if (hasKey)
                 {
                     value = bool.Parse(this[section][key]);
                 }
@@ -564,7 +563,7 @@ namespace eventlogsrv_common
             }
             else if (type.IsEnum)
             {
-                if (flag)
+                if (hasKey)
                 {
                     value = Enum.Parse(type, this[section][key]);
                 }
@@ -733,10 +732,9 @@ namespace eventlogsrv_common
             }
 
             StringBuilder builder = new StringBuilder();
-            var chars = str;
-            for (int i = 0; i < chars.Length; i++)
+            for (int i = 0; i < str.Length; i++)
             {
-                char c = chars[i];
+                char c = str[i];
                 if (mode == EncodeMode.All)
                 {
                     builder.Append("!" + (int)c + "%");
