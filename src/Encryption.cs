@@ -13,27 +13,26 @@ namespace eventlogsrv_common
         public static class AESEncryption
         {
 
-            private static byte[] _key1=new byte[16];
+            private static byte[] _iv=new byte[16];
 
             //解密
             public static string AESDecrypt(byte[] cipherText, string key)
             {
-                return System.Text.Encoding.UTF8.GetString(AESDecode(cipherText, key));
+                return Encoding.UTF8.GetString(AESDecode(cipherText, key));
             }
             //加密
             public static byte[] AESEncrypt(byte[] plain, string key)
             {
                 SymmetricAlgorithm algorithm = Rijndael.Create();
-                byte[] p_plainText = plain;
-                algorithm.Key = System.Text.Encoding.UTF8.GetBytes(key);
-                algorithm.IV = _key1;
+                algorithm.Key = Encoding.UTF8.GetBytes(key);
+                algorithm.IV = _iv;
                 algorithm.Mode = CipherMode.ECB;
                 algorithm.Padding = PaddingMode.Zeros;
                 MemoryStream msEncrypt = new MemoryStream();
 
                 CryptoStream csEncrypt = new CryptoStream(msEncrypt, algorithm.CreateEncryptor(), CryptoStreamMode.Write);
 
-                csEncrypt.Write(p_plainText, 0, p_plainText.Length);
+                csEncrypt.Write(plain, 0, plain.Length);
                 csEncrypt.FlushFinalBlock();
 
                 byte[] cipherBytes = msEncrypt.ToArray();
@@ -47,8 +46,8 @@ namespace eventlogsrv_common
             public static byte[] AESDecode(byte[] cipherText, string key)
             {
                 SymmetricAlgorithm algorithm = Rijndael.Create();
-                algorithm.Key = System.Text.Encoding.UTF8.GetBytes(key);
-                algorithm.IV = _key1;
+                algorithm.Key = Encoding.UTF8.GetBytes(key);
+                algorithm.IV = _iv;
                 algorithm.Mode = CipherMode.ECB;
                 algorithm.Padding = PaddingMode.Zeros;
 
@@ -86,37 +85,37 @@ namespace eventlogsrv_common
                 try
                 {
                     MD5CryptoServiceProvider md5 = new MD5CryptoServiceProvider();
-                    byte[] retVal = md5.ComputeHash(bytValue);
+                    byte[] hash = md5.ComputeHash(bytValue);
                     md5.Clear();
 
                     string hexStr = "";
-                    string t = "";
+                    string byteHex = "";
 
-                    for (int i = 0; i < retVal.Length; i++)
+                    for (int i = 0; i < hash.Length; i++)
                     {
-                        long t0 = retVal[i] / 16;
+                        long digit = hash[i] / 16;
 
-                        if (t0 > 9)
+                        if (digit > 9)
                         {
-                            t = ((char)(t0 - 10 + (long)Convert.ToInt64('A'))).ToString();
+                            byteHex = ((char)(digit - 10 + 'A')).ToString();
                         }
                         else
                         {
-                            t = ((char)(t0 + (long)Convert.ToInt64('0'))).ToString();
+                            byteHex = ((char)(digit + '0')).ToString();
                         }
 
-                        t0 = retVal[i] % 16;
+                        digit = hash[i] % 16;
 
-                        if (t0 > 9)
+                        if (digit > 9)
                         {
-                            t = t + ((char)(t0 - 10 + (long)Convert.ToInt64('A'))).ToString();
+                            byteHex = byteHex + ((char)(digit - 10 + 'A')).ToString();
                         }
                         else
                         {
-                            t = t + ((char)(t0 + (long)Convert.ToInt64('0'))).ToString();
+                            byteHex = byteHex + ((char)(digit + '0')).ToString();
                         }
 
-                        hexStr = hexStr + t;
+                        hexStr = hexStr + byteHex;
                     }
                     return toUpper ? hexStr.ToUpper() : hexStr.ToLower();
                 }
@@ -135,36 +134,36 @@ namespace eventlogsrv_common
             {
                 try
                 {
-                    FileStream file = new FileStream(filename, System.IO.FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+                    FileStream file = new FileStream(filename, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                     MD5CryptoServiceProvider md5 = new MD5CryptoServiceProvider();
-                    byte[] retVal = md5.ComputeHash(file);
+                    byte[] hash = md5.ComputeHash(file);
                     file.Close();
                     md5.Clear();
                     string hexStr = "";
-                    string t = "";
-                    for (int i = 0; i < retVal.Length; i++)
+                    string byteHex = "";
+                    for (int i = 0; i < hash.Length; i++)
                     {
-                        long t0 = retVal[i] / 16;
-                        if (t0 > 9)
+                        long digit = hash[i] / 16;
+                        if (digit > 9)
                         {
-                            t = ((char)(t0 - 10 + (long)Convert.ToInt64('A'))).ToString();
+                            byteHex = ((char)(digit - 10 + 'A')).ToString();
                         }
                         else
                         {
-                            t = ((char)(t0 + (long)Convert.ToInt64('0'))).ToString();
+                            byteHex = ((char)(digit + '0')).ToString();
                         }
 
-                        t0 = retVal[i] % 16;
+                        digit = hash[i] % 16;
 
-                        if (t0 > 9)
+                        if (digit > 9)
                         {
-                            t = t + ((char)(t0 - 10 + (long)Convert.ToInt64('A'))).ToString();
+                            byteHex = byteHex + ((char)(digit - 10 + 'A')).ToString();
                         }
                         else
                         {
-                            t = t + ((char)(t0 + (long)Convert.ToInt64('0'))).ToString();
+                            byteHex = byteHex + ((char)(digit + '0')).ToString();
                         }
-                        hexStr = hexStr + t;
+                        hexStr = hexStr + byteHex;
                     }
                     return toUpper ? hexStr.ToUpper() : hexStr.ToLower();
                 }
