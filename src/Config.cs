@@ -173,7 +173,7 @@ namespace eventlogsrv_common
                     }
                     else if (xe.Name == "logs_level")
                     {
-                        m_logLevelString = Convert.ToString(xe.InnerText);
+                        m_logLevelString = xe.InnerText;
                     }
                     else if (xe.Name == "logsCount")
                     {
@@ -264,11 +264,11 @@ namespace eventlogsrv_common
                         return true;
                     }
                 }
-                string strErroOutput = string.Empty;
-                Dictionary<string, string> dctMac = OSHandle.GetNoVirtualMac(out strErroOutput,m_bSwitchVituralFilter);
+                string strMacErrorOutput = string.Empty;
+                Dictionary<string, string> dctMac = OSHandle.GetNoVirtualMac(out strMacErrorOutput,m_bSwitchVituralFilter);
                 if (dctMac.Count == 0)
                 {
-                    strErrorOutPut = "GetAgentID:Get 0 Mac\n"+strErroOutput;
+                    strErrorOutPut = "GetAgentID:Get 0 Mac\n"+strMacErrorOutput;
                     return false;
                 }
 
@@ -277,8 +277,8 @@ namespace eventlogsrv_common
                 {
                     strMacBuffer += dctMac[strKey];
                 }
-                long ticks = (DateTime.Now.Ticks - 621355968000000000) / 10000000;
-                strMacBuffer = strMacBuffer + m_businessid + ticks.ToString();
+                long seconds = (DateTime.Now.Ticks - 621355968000000000) / TimeSpan.TicksPerSecond;
+                strMacBuffer = strMacBuffer + m_businessid + seconds.ToString();
                 m_AgentID = Encryption.MD5Method.Hash_MD5_32(strMacBuffer,false);
                 if (string.IsNullOrEmpty(m_AgentID))
                 {
@@ -390,9 +390,7 @@ namespace eventlogsrv_common
                 OSHandle.RunShellFile(strBasePath + "syslog_get_device.sh");
                 if (System.IO.File.Exists(typePath))
                 {
-                    string buffer = string.Empty;
-                    buffer = System.IO.File.ReadAllText(typePath,Encoding.Default);
-                    deviceType = buffer.Trim();
+                    deviceType = System.IO.File.ReadAllText(typePath,Encoding.Default).Trim();
                     System.IO.File.Delete(typePath);
                 }
             }
@@ -401,9 +399,7 @@ namespace eventlogsrv_common
                 OSHandle.RunBatFile(strBasePath + "syslog_get_device.bat", null);
                 if (System.IO.File.Exists(typePath))
                 {
-                    string buffer = string.Empty;
-                    buffer = System.IO.File.ReadAllText(typePath,Encoding.Default);
-                    deviceType = buffer.Trim();
+                    deviceType = System.IO.File.ReadAllText(typePath,Encoding.Default).Trim();
                     System.IO.File.Delete(strBasePath + "syslog_info.txt");
                     System.IO.File.Delete(typePath);
                 }

@@ -23,9 +23,8 @@ namespace eventlogsrv_common
                     Log.WriteLog("is_run_syslog is 0, do not run enentlogsrv !!!");
                     return;
                 }
-                string ip = string.Empty;
                 // The detected address is only logged; the socket binds to Config.m_local_ip.
-                ip = Config.getLocalIp();
+                string ip = Config.getLocalIp();
 
                 Log.WriteLog("local_ip_auto:[{0}]", ip);
 
