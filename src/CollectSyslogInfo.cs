@@ -60,8 +60,8 @@ namespace eventlogsrv_common
                     {
                         Log.WriteLog("RAM : {0} 超出阈值", ramUsage);
                         //kill
-                        var processs = Process.GetProcessesByName("eventlog_win");
-                        foreach(Process process in processs)
+                        var processes = Process.GetProcessesByName("eventlog_win");
+                        foreach(Process process in processes)
                         {
                             process.Kill(); // 终止进程
                             process.WaitForExit(); // 等待进程退出
@@ -85,7 +85,7 @@ namespace eventlogsrv_common
             if (lastEventRecordId <= 0)
             {
                 // Only send log entries within timespan (lastEventRecordId is 0)
-                return AppeaseTimeCondition(currentTime, entry.TimeWritten);
+                return MeetsTimeCondition(currentTime, entry.TimeWritten);
             }
 
             // Send log entries by EventRecordID
@@ -151,11 +151,11 @@ namespace eventlogsrv_common
 
                         // Fixed ID bounds are used here, not the stored ID read above.
                         if (!isOverCPU)
-                            filterXml = "*[System[EventRecordID > " + (10000).ToString() + @"]]";
+                            filterXml = "*[System[EventRecordID > 10000]]";
                         else
                         {
                             Log.WriteLog("isOverCPU == true");
-                            filterXml = "*[System[EventRecordID > " + (10000).ToString() + " and EventRecordID < 15000]]";
+                            filterXml = "*[System[EventRecordID > 10000 and EventRecordID < 15000]]";
                         }
 
                         EventLogQuery query = new EventLogQuery(logType, PathType.LogName, filterXml);
@@ -185,7 +185,6 @@ namespace eventlogsrv_common
                                     {
                                         Log.WriteLog("logsNum: {0}",  logsNum);
                                         WriteToFile(logBuilder.ToString());
-                                        logBuilder.Remove(0, logBuilder.Length);
                                         logBuilder.Length = 0;
                                     }
                                 }
@@ -286,7 +285,6 @@ namespace eventlogsrv_common
                 // The list is cleared while the groups are queued; GetRange has already copied the
                 // references into each group.
                 batch.Clear();
-                batch = null;
                 
                 lock (logsLock)
                 {
@@ -349,7 +347,6 @@ namespace eventlogsrv_common
                     }
                 }
                 batch.Clear();
-                batch = null;
             }
             catch (Exception ex)
             {
@@ -479,14 +476,14 @@ namespace eventlogsrv_common
         }
 
         //测量过程中相似就好，不用获取完全相同的log让服务器判断
-        public static bool AppeaseTimeCondition(DateTime TimeTarget, DateTime TimeWritten)
+        public static bool MeetsTimeCondition(DateTime TimeTarget, DateTime TimeWritten)
         {
             bool retVal = false;
             TimeSpan ts1 = TimeTarget - TimeWritten;
             double s = ts1.TotalSeconds;
             // True when the entry was written no more than m_nTimespan seconds before the target;
             // an entry time later than the target gives a negative span, which also passes.
-            if (s <= Config.m_nTimespan * 1)
+            if (s <= Config.m_nTimespan)
                 retVal = true;
             return retVal;
         }
@@ -560,16 +557,15 @@ namespace eventlogsrv_common
         {
             //创建网络端点server  
             EndPoint endpoint = new IPEndPoint(IPAddress.Parse(Config.m_udp_svr_ip), Config.m_nServicePort);
-            string s = "";
+            string alphabet = "";
             for (char c = 'a'; c <= 'z'; c++)
             {
-                s += c.ToString();
+                alphabet += c.ToString();
             }
             while (true)
             {
                 //字符串转字节数组  
-                string sendStr = s;
-                byte[] sendBytes = Encoding.UTF8.GetBytes(sendStr);
+                byte[] sendBytes = Encoding.UTF8.GetBytes(alphabet);
                 //发送给指定服务端  
                 client.SendTo(sendBytes, endpoint);
                 Thread.Sleep(1000);
@@ -599,17 +595,16 @@ namespace eventlogsrv_common
                 doc.AppendChild(config);
                 //添加子节点（不含有属性和文本）
 
-                var ServerIP = doc.CreateElement("EventRecordID");
-                string s_id = id.ToString();
-                ServerIP.InnerText = s_id;
-                config.AppendChild(ServerIP);
+                var eventRecordId = doc.CreateElement("EventRecordID");
+                eventRecordId.InnerText = id.ToString();
+                config.AppendChild(eventRecordId);
 
                 // The file sits in an event_record_id folder one level above m_ProgramPath, with
                 // one file per log type; Save throws if the folder does not exist, and that is
                 // only logged.
                 String file_records_id = String.Format("../event_record_id/{0}_event_record_id.xml", log_type);
-                string m_asset_config = Path.Combine(Config.m_ProgramPath, file_records_id);
-                doc.Save(m_asset_config);
+                string record_id_path = Path.Combine(Config.m_ProgramPath, file_records_id);
+                doc.Save(record_id_path);
                 Console.WriteLine("xml保存成功");
             }
             catch (Exception ex)
@@ -627,7 +622,7 @@ namespace eventlogsrv_common
             try
             {
                 String file_records_id = String.Format("../event_record_id/{0}_event_record_id.xml", log_type);
-                string m_asset_config = Path.Combine(Config.m_ProgramPath, file_records_id);
+                string record_id_path = Path.Combine(Config.m_ProgramPath, file_records_id);
 
                 XmlDocument doc = new XmlDocument();//创建实例对象
 
@@ -636,14 +631,14 @@ namespace eventlogsrv_common
 
                 // A missing file gives -1, but an unreadable or malformed file gives 0; callers
                 // telling the two apart must check for each value.
-                if (!File.Exists(m_asset_config))
+                if (!File.Exists(record_id_path))
                 {
-                    Console.WriteLine("{0} is not exsit", m_asset_config);
-                    Log.WriteErr("{0} is not exsit", m_asset_config);
+                    Console.WriteLine("{0} is not exsit", record_id_path);
+                    Log.WriteErr("{0} is not exsit", record_id_path);
                     return -1;
                 }
 
-                using (XmlReader reader = XmlReader.Create(m_asset_config, settings))
+                using (XmlReader reader = XmlReader.Create(record_id_path, settings))
                 {
                     doc.Load(reader); //加载xml文件
                 }
@@ -702,14 +697,14 @@ namespace eventlogsrv_common
                             // With no stored record ID for this log, only events created within
                             // the last m_nFrequence seconds are read; timediff is in milliseconds,
                             // so a frequency of 60 gives a window of 60000.
-                            filterXml = "*[System[TimeCreated[timediff(@SystemTime) <= " + (Config.m_nFrequence * 1000).ToString() + @"]]]";
+                            filterXml = "*[System[TimeCreated[timediff(@SystemTime) <= " + (Config.m_nFrequence * 1000).ToString() + "]]]";
                         }
                         else
                         {
                             if (!isOverCPU)
-                                filterXml = "*[System[EventRecordID > " + (cur_record_id).ToString() + @" and EventRecordID <= " + (cur_record_id + Config.m_logsCount).ToString() + @"]]";
+                                filterXml = "*[System[EventRecordID > " + cur_record_id.ToString() + " and EventRecordID <= " + (cur_record_id + Config.m_logsCount).ToString() + "]]";
                             else
-                                filterXml = "*[System[EventRecordID > " + (cur_record_id).ToString() + @" and EventRecordID <= " + (cur_record_id + Config.m_logsCount/2).ToString() + @"]]";
+                                filterXml = "*[System[EventRecordID > " + cur_record_id.ToString() + " and EventRecordID <= " + (cur_record_id + Config.m_logsCount/2).ToString() + "]]";
 
                         }
 
@@ -730,8 +725,6 @@ namespace eventlogsrv_common
                                 // keeps every record.
                                 if (Config.m_logLevelString.Contains(entry.Level.ToString()) || string.IsNullOrEmpty(Config.m_logLevelString))
                                 {
-                                    // Log entry defined
-
                                     collect_syslog_count++;
                                     // The creation time is put in front of the raw XML; each
                                     // record goes out as its own UDP datagram, with no retry and
@@ -809,12 +802,8 @@ namespace eventlogsrv_common
 
             {
                 //校验生成文件是否存在
-                System.Threading.Thread.Sleep(30 * 1000);
-                if (File.Exists("data.txt"))
-                {
-                    ;
-                }
-                else
+                Thread.Sleep(30 * 1000);
+                if (!File.Exists("data.txt"))
                 {
                     Console.WriteLine("file: {0} can not find !!!", "data.txt");
                     Log.WriteErr("file: {0} can not find !!!", "data.txt");
@@ -826,8 +815,7 @@ namespace eventlogsrv_common
                 Console.WriteLine("local ip: {0}", localip);
                 Log.WriteLog("local ip: {0}", localip);
                 //获取设备类型
-                string device_type = string.Empty;
-                device_type = Config.getDeviceType(Config.m_osType);
+                string device_type = Config.getDeviceType(Config.m_osType);
                 Console.WriteLine("device type: {0}", device_type);
                 Log.WriteLog("device type: {0}", device_type);
                 Console.WriteLine("start send system log !!!");

@@ -31,8 +31,8 @@ namespace eventlogsrv_common.Tests
         public void TimeConditionHoldsOnlyInsideTheTimespan()
         {
             DateTime target = DateTime.Now;
-            Assert.True(CollectSyslogInfo.AppeaseTimeCondition(target, target.AddSeconds(-Config.m_nTimespan)));
-            Assert.False(CollectSyslogInfo.AppeaseTimeCondition(target, target.AddSeconds(-Config.m_nTimespan - 1)));
+            Assert.True(CollectSyslogInfo.MeetsTimeCondition(target, target.AddSeconds(-Config.m_nTimespan)));
+            Assert.False(CollectSyslogInfo.MeetsTimeCondition(target, target.AddSeconds(-Config.m_nTimespan - 1)));
         }
 
         [Fact]
