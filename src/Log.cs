@@ -18,9 +18,9 @@ namespace eventlogsrv_common
 
         #region member
         private static string m_strAppName { get; set; }
-        private static int m_nLogDeleteTime { get; set; }
+        private static int m_nLogDeleteDays { get; set; }
         private static string m_strLogName { get; set; }
-        private static DateTime m_nLastTime { get; set; }
+        private static DateTime m_dtLastTime { get; set; }
         private static string m_strLogPath { get; set; }
         static object g_WriteLock = new object();
         private static string m_exceptionFile { get; set; }
@@ -52,7 +52,7 @@ namespace eventlogsrv_common
             m_strAppName = "eventlog_win";
             // Reading Config here means Config's own static setup runs before logging is ready;
             // Config must not log during its initialisation.
-            m_nLogDeleteTime = Config.log_delete_delay;
+            m_nLogDeleteDays = Config.log_delete_delay;
         }
 
         #region WriteError
@@ -63,7 +63,7 @@ namespace eventlogsrv_common
         public static void WriteErr(string format, params string[] args)
         {
             // Rotation check must come first so the entry lands in today's file; on the first call
-            // m_nLastTime is DateTime.MinValue, so a name is always set.
+            // m_dtLastTime is DateTime.MinValue, so a name is always set.
             CheckLogFileInfo();
             // Old-log cleanup runs on every single write, scanning the whole log directory each
             // time.
@@ -280,7 +280,7 @@ namespace eventlogsrv_common
                 foreach (FileInfo file in info.GetFiles())
                 {
                     // A delay of 0 or less matches every prefixed file, including today's log.
-                    if ((((now - file.CreationTime).Days >= m_nLogDeleteTime) && file.Name.StartsWith(m_strAppName + "_")))
+                    if ((((now - file.CreationTime).Days >= m_nLogDeleteDays) && file.Name.StartsWith(m_strAppName + "_")))
                     {
                         File.Delete(Path.Combine(m_strLogPath, file.ToString()));
                     }
@@ -301,7 +301,7 @@ namespace eventlogsrv_common
         {
             string today = DateTime.Now.ToString("yyyyMMdd");
             m_strLogName = Path.Combine(m_strLogPath, m_strAppName + "_" + today + ".log");
-            m_nLastTime = newTime;
+            m_dtLastTime = newTime;
         }
 
         /// <summary>
@@ -315,7 +315,7 @@ namespace eventlogsrv_common
                 DateTime now = DateTime.Now;
                 // Compares dates only, so time of day never triggers rotation; a clock set
                 // backwards gives a negative count and keeps the current file.
-                int intervalDays = (now.Date - m_nLastTime.Date).Days;
+                int intervalDays = (now.Date - m_dtLastTime.Date).Days;
                 if (intervalDays > 0)
                 {
                     SetLogFileInfo(now);
